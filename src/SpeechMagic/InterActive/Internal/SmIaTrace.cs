@@ -97,7 +97,7 @@ namespace SpeechMagic.InterActive.Internal
 		[DebuggerStepThrough]
 		public static void SetLogLevel(String a_sModuleName, SmIaErrorLevel level)
 		{
-			log4net.Repository.Hierarchy.Hierarchy hierarchy = ((log4net.Repository.Hierarchy.Logger)SmIaTrace.GetModuleLogger(a_sModuleName)).Hierarchy;
+			log4net.Repository.Hierarchy.Hierarchy hierarchy = ((log4net.Repository.Hierarchy.Logger)SmIaTrace.GetModuleLogger(a_sModuleName).Logger).Hierarchy;
 			// The root level controls every logger that has no level of its own. None switches
 			// output off, and ALL is the starting point for the other levels.
 			if (level == SmIaErrorLevel.None)
