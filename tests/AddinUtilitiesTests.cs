@@ -78,6 +78,7 @@ public class AddinUtilitiesTests : IDisposable
         Assert.Contains(branchLine, log);
         Assert.Contains("Runtime loaded: " + Path.Combine(folder, "msvcr110.dll"), log);
         Assert.Equal(isolated, log.Contains("create Activation Context"));
+        Assert.Throws<FileNotFoundException>(() => System.Reflection.Assembly.Load("NoSuchAssembly, Version=1.0.0.0"));
     }
 
     [Fact]

@@ -6,7 +6,7 @@
  * expects that setup: it loads the document assembly from the recorded folder, inside the
  * activated context when isolated, and calls the assembly's static CreateFactory. The hook
  * instance and its type are static and shared by all instances in the AppDomain, while
- * DeInitForClient disposes the hook and clears the per-instance state.
+ * DeInitForClient disposes the hook, unhooks AssemblyResolve and clears the per-instance state.
  */
 using System;
 using System.Reflection;
@@ -124,6 +124,7 @@ namespace WordDocumentAddin
                 // State is cleared even when Dispose was not found; a null instance lets the next
                 // InstallRegistryHook create and attach a fresh hook, and the empty path lets the
                 // next init accept any folder.
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
                 m_RegApiInstance = null;
                 m_bInit = false;
                 m_bInitForClient = false;
@@ -453,8 +454,8 @@ namespace WordDocumentAddin
 
             Assembly reqAss = null;
 
-            string sAssName = args.Name.Substring(0, args.Name.IndexOf(',')) + ".dll";
-            string sAssPath = this.m_SmActCtx.Path;
+            string sAssName = new AssemblyName(args.Name).Name + ".dll";
+            string sAssPath = (this.m_SmActCtx != null) ? this.m_SmActCtx.Path : m_manifestPath;
 
             SmIaTrace.Write("WordDocumentAddin", "CurrentDomain_AssemblyResolve", "Trying to load " + sAssName + " from location \"" + sAssPath + "\"", SmIaErrorLevel.Information);
 
@@ -473,17 +474,17 @@ namespace WordDocumentAddin
 
             if (null == reqAss)
             {
-                SmIaTrace.Write("WordDocumentAddin", "CurrentDomain_AssemblyResolve", "Trying to load " + sAssName + " from location \"" + this.m_SmActCtx.Path + "\"", SmIaErrorLevel.Information);
+                SmIaTrace.Write("WordDocumentAddin", "CurrentDomain_AssemblyResolve", "Trying to load " + sAssName + " from location \"" + sAssPath + "\"", SmIaErrorLevel.Information);
 
                 try
                 {
-                    reqAss = Assembly.LoadFrom(Path.Combine(this.m_SmActCtx.Path, sAssName));
+                    reqAss = Assembly.LoadFrom(Path.Combine(sAssPath, sAssName));
                 }
                 catch (Exception e)
                 {
                     if (enableTrace)
                     {
-                        SmIaTrace.Write("WordDocumentAddin", "CurrentDomain_AssemblyResolve", "Load from location \"" + this.m_SmActCtx.Path + "\" failed: " + e.ToString(), SmIaErrorLevel.Information);
+                        SmIaTrace.Write("WordDocumentAddin", "CurrentDomain_AssemblyResolve", "Load from location \"" + sAssPath + "\" failed: " + e.ToString(), SmIaErrorLevel.Information);
 
                     }
                 }
